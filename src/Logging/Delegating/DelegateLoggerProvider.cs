@@ -1,0 +1,23 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+namespace Common.Core.Logging.Delegating
+{
+    public sealed class DelegateLoggerProvider : ILoggerProvider
+    {
+        private readonly Action<string> _testOutputHelper;
+
+        public DelegateLoggerProvider(Action<string> testOutputHelper)
+        {
+            _testOutputHelper = testOutputHelper;
+        }
+
+        /// <summary>
+        /// No caching: each call creates a logger, and all of them share the one callback and lock.
+        /// </summary>
+        public ILogger CreateLogger(string categoryName) => new DelegateLogger(_testOutputHelper, categoryName);
+        void IDisposable.Dispose()
+        {
+        }
+    }
+}
