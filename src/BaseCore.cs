@@ -10,7 +10,6 @@ using Common.Define.Services;
 using Common.Define.Services.Logging;
 using Common.Define.Services.Resolver;
 using Lib.NetExtension.Extensions;
-using Lib.NetExtension.Extensions.DependencyInjection;
 using Lib.NetExtension.Helpers;
 using Lib.NetExtension.Misc;
 using Microsoft.Extensions.DependencyInjection;

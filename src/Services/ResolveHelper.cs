@@ -14,7 +14,7 @@ public static class ResolveHelper
     /// Resolves every registered AutoStart type that derives from T, so that its constructor runs
     /// and it starts.
     /// </summary>
-    public static void AutoStartServices<T>(ITypeResolver typeResolver, Action<Type, Exception>? errorHandler) where T:IResolvableObject
+    public static void AutoStartServices<T>(this ITypeResolver typeResolver, Action<Type, Exception>? errorHandler) where T:IResolvableObject
     {
         foreach (Type type in typeResolver.GetAllRegisteredTypes())
         {

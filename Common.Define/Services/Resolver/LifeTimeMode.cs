@@ -1,0 +1,8 @@
+namespace Common.Define.Services.Resolver;
+
+public enum LifeTimeMode
+{
+    Transient,
+    Singleton,
+    Scoped
+}
