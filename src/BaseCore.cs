@@ -7,6 +7,7 @@ using Common.Core.Logging.File;
 using Common.Core.Properties;
 using Common.Core.Services;
 using Common.Define.Services;
+using Common.Define.Services.Environment;
 using Common.Define.Services.Logging;
 using Common.Define.Services.Resolver;
 using Lib.NetExtension.Extensions;
@@ -56,6 +57,9 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
 
         });
 
+        TypeRegistrar.RegisterType(typeof(IApplicationContext), LifeTimeMode.Singleton, _ => applicationContext);
+        TypeRegistrar.RegisterSingleton<ILogService, LogService>();
+        TypeRegistrar.RegisterSingleton<IEnvironment, Services.Environment>();
         // Every registration must be finished here, because the set built next is taken only once.
         RegisterTypes(TypeRegistrar, applicationContext);
 
@@ -104,6 +108,11 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
             }
         }
 
+        foreach (var assembly in Assemblies)
+        {
+            BuildVerifier.CheckAssemblyConformsConcept(assembly, allRegisteredTypes);
+        }
+
         // Auto-start runs inside Initialize, so a failing auto-start service fails construction
         // after the registration checks have passed.
         _resolveService.Initialize(serviceProvider, AutoStartServices);
@@ -141,6 +150,17 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
         _typeRegistrarEx = new TypeRegistrarEx(_resolveService);
         AutoStartServices = autoStartServices;
         InitializeCore(applicationContext, null, builder =>
+        {
+            builder.SetMinimumLevel(LogLevel.Trace);
+        });
+    }
+
+    protected BaseCore(T applicationContext, Action<string> logOutputFunc, IServiceCollection? serviceCollection = null, bool autoStartServices = true)
+    {
+        _resolveService = new ResolveService(serviceCollection);
+        _typeRegistrarEx = new TypeRegistrarEx(_resolveService);
+        AutoStartServices = autoStartServices;
+        InitializeCore(applicationContext, logOutputFunc, builder =>
         {
             builder.SetMinimumLevel(LogLevel.Trace);
         });
@@ -237,12 +257,11 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
         public List<System.Reflection.Assembly> Assemblies => _assemblies;
 
         /// <summary>
-        /// The registration callback runs before the checks below, so an invalid initializer has
-        /// already registered its types when the exception is thrown.
+        /// The registration callback runs after the checks below, so a refused initializer registers
+        /// nothing.
         /// </summary>
         public void AddAssemblyUnitInitializer(Action<ITypeRegistrar> registration)
         {
-            registration(TypeRegistrar);
             if (!registration.Method.IsStatic)
             {
                 throw new InvalidOperationException(string.Format(Resources.BaseCore_AddAssemblyUnitInitializer_Method_must_be_static, registration.Method));
@@ -255,6 +274,8 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
             {
                 throw new InvalidOperationException(Resources.BaseCore_AddAssemblyUnitInitializer_Initializer_type_must_be_static_class);
             }
+
+            registration(TypeRegistrar);
 
             var assembly = declaringType.Assembly;
             // Each assembly is recorded once, no matter how many initializers it has.
