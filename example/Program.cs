@@ -53,7 +53,9 @@ using (core = new ExampleCore(context))
     Console.WriteLine($"scope level {scopes.TypeResolver.Level}, contains its basket: {scopes.TypeResolver.Contains(basket)}");
 }
 
-foreach (var file in Directory.GetFiles(context.LogFolder, "*.log").OrderBy(x => x))
+// A folder that could not be made has no files to print.
+var files = Directory.Exists(context.LogFolder) ? Directory.GetFiles(context.LogFolder, "*.log") : Array.Empty<string>();
+foreach (var file in files.OrderBy(x => x))
 {
     Console.WriteLine($"{Path.GetFileName(file)}:");
     foreach (var line in File.ReadAllLines(file))
