@@ -66,7 +66,7 @@ namespace Common.Core.Logging.File
             sb.Replace(LogLineDateEntry, recordTime.ToString(DefaultDateFormat));
             sb.Replace(LogLineTimeEntry, recordTime.ToString(DefaultTimeFormat));
             sb.Replace(LogLineSeverityEntry, logLevel.ToString());
-            sb.Replace("{source}", _context);
+            sb.Replace(LogLineSourceEntry, _context);
             sb.Replace(LogLineMessageEntry, message);
             return sb.ToString();
         }
