@@ -5,17 +5,17 @@ namespace Common.Core.Logging.Delegating
 {
     public sealed class DelegateLoggerProvider : ILoggerProvider
     {
-        private readonly Action<string> _testOutputHelper;
+        private readonly Action<string> _logOutputFunc;
 
-        public DelegateLoggerProvider(Action<string> testOutputHelper)
+        public DelegateLoggerProvider(Action<string> logOutputFunc)
         {
-            _testOutputHelper = testOutputHelper;
+            _logOutputFunc = logOutputFunc;
         }
 
         /// <summary>
         /// No caching: each call creates a logger, and all of them share the one callback and lock.
         /// </summary>
-        public ILogger CreateLogger(string categoryName) => new DelegateLogger(_testOutputHelper, categoryName);
+        public ILogger CreateLogger(string categoryName) => new DelegateLogger(_logOutputFunc, categoryName);
         void IDisposable.Dispose()
         {
         }
