@@ -289,7 +289,7 @@ namespace Common.Core.Services
         {
             private readonly ResolveService   _parent;
             private readonly IServiceProvider _serviceProvider;
-            private readonly IDictionary      _registeredServices;
+            private readonly IDictionary      _resolvedServices;
 
             public ScopedTypeResolver(ResolveService parent, IServiceProvider serviceProvider, int level)
             {
@@ -299,8 +299,8 @@ namespace Common.Core.Services
                 // Reads the non-public ResolvedServices member of the scope's provider through
                 // reflection. Construction depends on that member existing in
                 // Microsoft.Extensions.DependencyInjection.
-                var resolvedServices = _serviceProvider.GetType().GetProperty("ResolvedServices", BindingFlags.Instance | BindingFlags.NonPublic).GetValueOrThrow();
-                _registeredServices = (IDictionary)resolvedServices.GetValue(_serviceProvider).GetValueOrThrow();
+                var resolvedServicesProperty = _serviceProvider.GetType().GetProperty("ResolvedServices", BindingFlags.Instance | BindingFlags.NonPublic).GetValueOrThrow();
+                _resolvedServices = (IDictionary)resolvedServicesProperty.GetValue(_serviceProvider).GetValueOrThrow();
             }
 
             public int Level { get; }
@@ -320,7 +320,7 @@ namespace Common.Core.Services
             /// Compares by reference, not equality, against instances held in the scope's
             /// resolved-services dictionary.
             /// </summary>
-            public bool Contains([NotNull] IScopedResolvableObject o) => _registeredServices.Values.SelectFrom(x => x).Any(value => ReferenceEquals(o, value));
+            public bool Contains([NotNull] IScopedResolvableObject o) => _resolvedServices.Values.SelectFrom(x => x).Any(value => ReferenceEquals(o, value));
         }
 
         /// <summary>
