@@ -254,7 +254,7 @@ public abstract partial class BaseCore<T> : IDisposable where T : IApplicationCo
             TypeRegistrar = typeRegistrar;
         }
 
-        public List<System.Reflection.Assembly> Assemblies => _assemblies;
+        public List<Assembly> Assemblies => _assemblies;
 
         /// <summary>
         /// The registration callback runs after the checks below, so a refused initializer registers
